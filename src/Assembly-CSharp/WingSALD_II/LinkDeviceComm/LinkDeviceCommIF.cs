@@ -119,7 +119,7 @@ namespace WingSALD_II.LinkDeviceComm
         protected int Read_ComW(int nMinSize, int nTimeOut)
         {
             cbDataLen = 0;
-            int size = _Serial.BytesToRead;
+            int size = GetInQueueSize();
             if (size >= nMinSize && size > 0)
             {
                 pIOBuff = new byte[size];
