@@ -88,8 +88,7 @@ namespace WingSALD_II.NonProcedureComm
 
             if (nTimeOut == 0)
             {
-                int timeout = 24 * 60 * 60 * 1000;
-                nTimeOut = timeout;
+                nTimeOut = 24 * 60 * 60 * 1000;
             }
 
             Stopwatch sw = new Stopwatch();
@@ -158,8 +157,7 @@ namespace WingSALD_II.NonProcedureComm
                 return -3;
             }
 
-            int timeout = 24 * 60 * 60 * 1000;
-            int nTimeOut = timeout;
+            int nTimeOut = 24 * 60 * 60 * 1000;
 
             Stopwatch sw = new Stopwatch();
             sw.Start();
